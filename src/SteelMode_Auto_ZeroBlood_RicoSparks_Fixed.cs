@@ -138,7 +138,7 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
         }
 
         // light flash update
-        if (now < _flashUntil)
+        if (FLASH_LIGHT_ON_HIT && now < _flashUntil)
         {
             try
             {
@@ -185,13 +185,13 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
         try { if (!p.IsInvincible) p.IsInvincible = true; } catch { }
         try { Function.Call(Hash.SET_PED_SUFFERS_CRITICAL_HITS, p.Handle, false); } catch { }
         try { Function.Call(Hash.SET_ENTITY_PROOFS, p.Handle, true, true, true, false, true, true, false, true, false); } catch { }
-        try { Function.Call(Hash.SET_PED_CAN_RAGDOLL, p.Handle, false); } catch { }
+        try { if (NO_FLINCH) Function.Call(Hash.SET_PED_CAN_RAGDOLL, p.Handle, false); } catch { }
     }
 
     private void EnforceIronBody(Ped p)
     {
-        try { Function.Call(Hash.DISABLE_PED_PAIN_AUDIO, p.Handle, true); } catch { }
-        try { Function.Call(Hash.SET_PED_CAN_RAGDOLL, p.Handle, false); } catch { }
+        try { if (MUTE_PAIN_AUDIO) Function.Call(Hash.DISABLE_PED_PAIN_AUDIO, p.Handle, true); } catch { }
+        try { if (NO_FLINCH) Function.Call(Hash.SET_PED_CAN_RAGDOLL, p.Handle, false); } catch { }
     }
 
     private void HandleHitFeedback(Ped p, int now)
@@ -219,14 +219,14 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
             return;
 
         // SOM
-        if (now - _lastClang >= METAL_CLANG_COOLDOWN)
+        if (METAL_CLANG_ON_HIT && now - _lastClang >= METAL_CLANG_COOLDOWN)
         {
             _lastClang = now;
             PlayMetalSound();
         }
 
         // SOM de ricochete (se houver)
-        if (now - _lastRicochet >= RICOCHET_COOLDOWN)
+        if (RICOCHET_SOUND_ON_HIT && now - _lastRicochet >= RICOCHET_COOLDOWN)
         {
             _lastRicochet = now;
             PlayRicochetSound();
@@ -247,7 +247,7 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
             _flashUntil = now + FLASH_LIGHT_TIME_MS;
 
             // múltiplos bursts pequenos dá aspecto “rico”
-            for (int i = 0; i < SPARK_BURST_COUNT; i++)
+            for (int i = 0; SPARKS_ON_HIT && i < SPARK_BURST_COUNT; i++)
             {
                 // Each axis gets an offset in [-0.10, 0.10).
                 float ox = (float)((_rng.NextDouble() * 2.0 - 1.0) * SPARK_RANDOM_OFFSET);
