@@ -86,7 +86,7 @@ namespace ScriptHost
             for (int t = 0; t < ms; t += FRAME_MS)
             {
                 Game.GameTime += FRAME_MS;
-                foreach (Script s in _scripts.ToList())
+                foreach (Script s in _scripts)
                 {
                     if (Game.GameTime - s.LastTick < s.Interval)
                         continue;
