@@ -404,7 +404,8 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
             {
                 Vector3 p = ped.Position;
                 try { Function.Call(Hash.REMOVE_PARTICLE_FX_FROM_ENTITY, ped.Handle); } catch { }
-                try { Function.Call(Hash.REMOVE_PARTICLE_FX_IN_RANGE, p.X, p.Y, p.Z, ptfxRadius); } catch { }
+                // While a hit's flash lasts, the effects in range stay, so its sparks are not removed.
+                try { if (!SPARKS_ON_HIT || Game.GameTime >= _flashUntil) Function.Call(Hash.REMOVE_PARTICLE_FX_IN_RANGE, p.X, p.Y, p.Z, ptfxRadius); } catch { }
             }
         }
         catch { }

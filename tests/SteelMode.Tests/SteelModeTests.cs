@@ -182,13 +182,16 @@ public class SteelModeTests
     }
 
     [Fact]
-    public void HitFlashesLightFor90Ms()
+    public void HitFlashesLightAndKeepsSparksFor90Ms()
     {
         string[] lines = Run("load", "wait 128", "hit weapon 5 6 7", "wait 160");
 
         int[] times = lines.Where(l => l.Contains(" DRAW_LIGHT_WITH_RANGE ")).Select(l => int.Parse(l.Split(' ')[0])).ToArray();
         Assert.Equal(new[] { 144, 160, 176, 192, 208, 224 }, times);
         Assert.Contains("144 DRAW_LIGHT_WITH_RANGE 5 6 7 255 245 220 7.5 18", lines);
+        // Particle effects in range are removed before the sparks, then not until the flash ends.
+        times = lines.Where(l => l.Contains(" REMOVE_PARTICLE_FX_IN_RANGE ")).Select(l => int.Parse(l.Split(' ')[0])).ToArray();
+        Assert.Equal(new[] { 144, 240, 256, 272, 288 }, times.Where(t => t >= 144));
     }
 
     [Fact]
