@@ -239,7 +239,7 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
 
             Vector3 impactCoord;
             bool got = TryGetImpactCoord(p, out impactCoord);
-            // Used when no weapon impact point is known: 0.90 above the ped position.
+            // Used when no damaged bone is known: 0.90 above the ped position.
             if (!got)
                 impactCoord = p.Position + new Vector3(0f, 0f, 0.90f);
 
@@ -328,11 +328,12 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
 
         try
         {
-            var outCoord = new OutputArgument();
-            bool ok = Function.Call<bool>(Hash.GET_PED_LAST_WEAPON_IMPACT_COORD, ped.Handle, outCoord);
+            // The ped's last damaged bone marks where it was hit.
+            var outBone = new OutputArgument();
+            bool ok = Function.Call<bool>(Hash.GET_PED_LAST_DAMAGE_BONE, ped.Handle, outBone);
             if (ok)
             {
-                impactPos = outCoord.GetResult<Vector3>();
+                impactPos = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, ped.Handle, outBone.GetResult<int>(), 0f, 0f, 0f);
                 return true;
             }
         }

@@ -60,7 +60,8 @@ namespace GTA
 
         // Damage marks a hit leaves until the script clears them.
         internal bool DamagedByPed, DamagedByObject, DamagedByVehicle, DamagedByWeapon;
-        internal Vector3? WeaponImpact;
+        // The bone the last hit struck, as an offset from Position: the ped moves it along.
+        internal Vector3? DamagedBone;
 
         public int Handle { get; } = 1;
         public Vector3 Position { get; internal set; }

@@ -104,13 +104,11 @@ namespace ScriptHost
                 case "ped": ped.DamagedByPed = true; break;
                 case "object": ped.DamagedByObject = true; break;
                 case "vehicle": ped.DamagedByVehicle = true; break;
-                case "weapon":
-                    ped.DamagedByWeapon = true;
-                    if (impact.HasValue)
-                        ped.WeaponImpact = impact;
-                    break;
+                case "weapon": ped.DamagedByWeapon = true; break;
                 default: throw new FormatException("unknown kind");
             }
+            if (impact.HasValue)
+                ped.DamagedBone = new Vector3(impact.Value.X - ped.Position.X, impact.Value.Y - ped.Position.Y, impact.Value.Z - ped.Position.Z);
         }
 
         private static Vector3 ReadVector(string[] w, int i)

@@ -1,8 +1,9 @@
 // Stand-in for the game's native calls (namespace GTA.Native), not the real thing. The hash values
 // are this stand-in's own; a hash the enum has no name for prints as hex. Natives that read or
-// clear the player's damage, weapon impact point or fire answer from the ped's state; the others
-// are only printed.
+// clear the player's damage, damaged bone or fire answer from the ped's state; the others are only
+// printed.
 using System;
+using GTA.Math;
 
 namespace GTA.Native
 {
@@ -16,7 +17,8 @@ namespace GTA.Native
         CLEAR_PED_WETNESS,
         DISABLE_PED_PAIN_AUDIO,
         DRAW_LIGHT_WITH_RANGE,
-        GET_PED_LAST_WEAPON_IMPACT_COORD,
+        GET_PED_BONE_COORDS,
+        GET_PED_LAST_DAMAGE_BONE,
         HAS_ENTITY_BEEN_DAMAGED_BY_ANY_OBJECT,
         HAS_ENTITY_BEEN_DAMAGED_BY_ANY_PED,
         HAS_ENTITY_BEEN_DAMAGED_BY_ANY_VEHICLE,
@@ -73,12 +75,14 @@ namespace GTA.Native
                     break;
                 case Hash.CLEAR_ENTITY_LAST_WEAPON_DAMAGE:
                     p.DamagedByWeapon = false;
-                    p.WeaponImpact = null;
                     break;
-                case Hash.GET_PED_LAST_WEAPON_IMPACT_COORD:
-                    result = p.WeaponImpact.HasValue;
-                    if (p.WeaponImpact.HasValue)
-                        ((OutputArgument)args[1]).Value = p.WeaponImpact.Value;
+                // The ped has one bone, number 0: the one the last hit struck.
+                case Hash.GET_PED_LAST_DAMAGE_BONE:
+                    result = p.DamagedBone.HasValue;
+                    ((OutputArgument)args[1]).Value = 0;
+                    break;
+                case Hash.GET_PED_BONE_COORDS:
+                    result = p.Position + p.DamagedBone.GetValueOrDefault() + new Vector3((float)args[2], (float)args[3], (float)args[4]);
                     break;
                 case Hash.STOP_ENTITY_FIRE: p.IsOnFire = false; break;
             }

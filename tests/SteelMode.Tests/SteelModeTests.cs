@@ -162,7 +162,7 @@ public class SteelModeTests
     [Fact]
     public void HitThrowsSparksAtTheImpactPoint()
     {
-        string[] lines = Run("load", "at 1 2 3", "wait 128", "hit weapon 5 6 7", "wait 32", "hit vehicle", "wait 16");
+        string[] lines = Run("load", "at 1 2 3", "wait 128", "hit vehicle", "wait 32", "hit weapon 5 6 7", "wait 16");
 
         foreach (int t in new[] { 144, 176 })
         {
@@ -174,9 +174,9 @@ public class SteelModeTests
                 Assert.Equal("2.8", words[9]);
                 Assert.Equal(t + " 0x6C38AF3693A69A91 core", lines[Array.IndexOf(lines, spark) - 1]);
                 if (t == 144)
-                    AssertNear(words, 5f, 6f, 7f);
-                else
                     AssertNear(words, 1f, 2f, 3.9f);
+                else
+                    AssertNear(words, 5f, 6f, 7f);
             }
         }
     }
@@ -201,7 +201,7 @@ public class SteelModeTests
 
         Assert.Equal(new[] { 144, 144 }, lines.Where(l => l.Contains(" PLAY_SOUND_FRONTEND ")).Select(l => int.Parse(l.Split(' ')[0])));
         Assert.All(lines.Where(l => l.Contains(" START_PARTICLE_FX_NON_LOOPED_AT_COORD ")), l => Assert.StartsWith("144 ", l));
-        Assert.Single(lines, l => l.Contains(" GET_PED_LAST_WEAPON_IMPACT_COORD "));
+        Assert.Single(lines, l => l.Contains(" GET_PED_LAST_DAMAGE_BONE "));
     }
 
     [Fact]
