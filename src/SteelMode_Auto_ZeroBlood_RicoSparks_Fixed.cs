@@ -361,14 +361,13 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
             Function.Call(Hash.REQUEST_NAMED_PTFX_ASSET, "core");
             Function.Call((Hash)NATIVE_SET_PTFX_NEXT, "core");
 
-            Function.Call(Hash.START_PARTICLE_FX_NON_LOOPED_AT_COORD,
+            return Function.Call<bool>(Hash.START_PARTICLE_FX_NON_LOOPED_AT_COORD,
                 fxName,
                 pos.X, pos.Y, pos.Z,
                 rx, ry, rz,
                 scale,
                 false, false, false
             );
-            return true;
         }
         catch { }
 

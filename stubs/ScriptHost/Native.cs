@@ -1,7 +1,7 @@
 // Stand-in for the game's native calls (namespace GTA.Native), not the real thing. The hash values
 // are this stand-in's own; a hash the enum has no name for prints as hex. Natives that read or
-// clear the player's damage, damaged bone or fire answer from the ped's state; the others are only
-// printed.
+// clear the player's damage, damaged bone or fire answer from the ped's state; every particle
+// effect starts; the others are only printed.
 using System;
 using GTA.Math;
 
@@ -57,6 +57,9 @@ namespace GTA.Native
         public static T Call<T>(Hash hash, params object[] args)
         {
             Game.Print(Enum.IsDefined(typeof(Hash), hash) ? hash.ToString() : "0x" + ((ulong)hash).ToString("X16"), args);
+
+            if (hash == Hash.START_PARTICLE_FX_NON_LOOPED_AT_COORD)
+                return (T)(object)true;
 
             // The first argument names the entity; the world holds only the player's ped.
             Ped p = Game.Player.Character;
