@@ -238,9 +238,8 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
             _lastSpark = now;
 
             Vector3 impactCoord;
-            bool got = TryGetImpactCoord(p, out impactCoord);
             // Used when no damaged bone is known: 0.90 above the ped position.
-            if (!got)
+            if (!TryGetImpactCoord(p, out impactCoord))
                 impactCoord = p.Position + new Vector3(0f, 0f, 0.90f);
 
             _flashPos = impactCoord;
@@ -330,8 +329,7 @@ public class SteelMode_Auto_ZeroBlood_RicoSparks_Fixed : Script
         {
             // The ped's last damaged bone marks where it was hit.
             var outBone = new OutputArgument();
-            bool ok = Function.Call<bool>(Hash.GET_PED_LAST_DAMAGE_BONE, ped.Handle, outBone);
-            if (ok)
+            if (Function.Call<bool>(Hash.GET_PED_LAST_DAMAGE_BONE, ped.Handle, outBone))
             {
                 impactPos = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, ped.Handle, outBone.GetResult<int>(), 0f, 0f, 0f);
                 return true;
